@@ -62,9 +62,9 @@ public sealed class WasapiAudioCaptureService : IAudioCaptureService
             _micCapture = new WasapiCapture(inputDev);
             _loopbackCapture = new WasapiLoopbackCapture(outputDev);
 
-            _mic = new StreamPipeline(SpeakerSource.Microphone, _micCapture.WaveFormat,
+            _mic = new StreamPipeline(SpeakerSource.Me, _micCapture.WaveFormat,
                 MixSampleRate, TranscriptionSampleRate);
-            _loop = new StreamPipeline(SpeakerSource.System, _loopbackCapture.WaveFormat,
+            _loop = new StreamPipeline(SpeakerSource.Them, _loopbackCapture.WaveFormat,
                 MixSampleRate, TranscriptionSampleRate);
 
             // ReadFully keeps the mixer returning full blocks of silence even when inputs are

@@ -32,7 +32,7 @@ public static class AppConfig
 
     public static TranscriptionQuality TranscriptionQuality =>
         Enum.TryParse<TranscriptionQuality>(ReadSetting("TranscriptionQuality"), out var q)
-            ? q : TranscriptionQuality.HighAccuracy;
+            ? q : TranscriptionQuality.Best;
 
     /// <summary>
     /// Defaults to true: only an explicit "false" turns the GPU off; a missing or unparsable value

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MeetingBuddy.App.Services;
 using MeetingBuddy.Core.Recording;
 using MeetingBuddy.Core.Transcription;
 using System.Collections.Generic;

@@ -183,7 +183,7 @@ public partial class RecordViewModel : ViewModelBase
 
     /// <summary>
     /// Confirms the external engine a quality needs is set up before accepting it. If it isn't, runs the
-    /// click-to-install flow; if that's declined or fails, drops back to the Everyday preset rather than
+    /// click-to-install flow; if that's declined or fails, drops back to the Good preset rather than
     /// leaving the selection pointing at an engine that isn't there — which would otherwise only surface
     /// as an error the next time a recording starts.
     /// </summary>
@@ -200,9 +200,9 @@ public partial class RecordViewModel : ViewModelBase
         if (!await EnsureProvisionedAsync())
         {
             _revertingQuality = true;
-            // First() depends on QualityOption.All containing an Everyday entry; if it doesn't,
-            // this throws inside a fire-and-forget task.
-            State.SelectedQuality = QualityOption.All.First(o => o.Value == TranscriptionQuality.Everyday);
+            // First() depends on QualityOption.All containing a Good entry; if it didn't,
+            // this would throw inside a fire-and-forget task.
+            State.SelectedQuality = QualityOption.All.First(o => o.Value == TranscriptionQuality.Good);
             _revertingQuality = false;
         }
     }
@@ -358,7 +358,7 @@ public partial class RecordViewModel : ViewModelBase
     /// </summary>
     private (string Key, string Label, IBrush Brush) SpeakerInfo(TranscriptSegment seg)
     {
-        if (seg.Source == SpeakerSource.Microphone)
+        if (seg.Source == SpeakerSource.Me)
             return ("me", string.IsNullOrWhiteSpace(YourName) ? "Me" : YourName!, MeBrush);
         if (seg.Speaker is { } n)
         {
@@ -383,7 +383,7 @@ public partial class RecordViewModel : ViewModelBase
     {
         switch (state)
         {
-            case RecorderState.Preparing:
+            case RecorderState.Initializing:
                 State.IsBusy = true;
                 State.IsRecording = false;
                 StatusText = "Preparing transcription model…";
@@ -400,7 +400,7 @@ public partial class RecordViewModel : ViewModelBase
                 _meterTimer.Start();
                 StatusText = RecordingStatus();
                 break;
-            case RecorderState.Transcribing:
+            case RecorderState.Stopping:
                 // Stop dropped: audio is flushed, now transcribing the tail. Lock the controls.
                 State.IsBusy = true;
                 _timer.Stop(); // freeze the elapsed readout at the final length
@@ -450,7 +450,7 @@ public partial class RecordViewModel : ViewModelBase
     // release so the bar jumps up to a peak promptly but glides back down between utterances.
     private void OnAudioLevel(object? sender, AudioLevel e)
     {
-        if (e.Source == SpeakerSource.Microphone) _micRaw = e.Level;
+        if (e.Source == SpeakerSource.Me) _micRaw = e.Level;
         else _spkRaw = e.Level;
     }
 
@@ -520,7 +520,7 @@ public partial class RecordViewModel : ViewModelBase
             // No later event distinguishes a failed start from one still in progress, so don't leave
             // the buttons stuck down — and say what went wrong rather than falling back to "Ready".
             State.IsBusy = false;
-            // Resets the flags the Preparing state may already have set. Otherwise CanStart could
+            // Resets the flags the Initializing state may already have set. Otherwise CanStart could
             // stay false after a failed start.
             State.IsRecording = false;
             StatusText = "Couldn't start: " + ex.Message;

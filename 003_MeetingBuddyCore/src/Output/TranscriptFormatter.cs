@@ -49,6 +49,6 @@ public static class TranscriptFormatter
     /// one is set, e.g. Speaker 0 prints as "Speaker 1", else themLabel.
     /// </summary>
     public static string Label(TranscriptSegment seg, string meLabel, string themLabel) =>
-        seg.Source == SpeakerSource.Microphone ? meLabel
+        seg.Source == SpeakerSource.Me ? meLabel
         : seg.Speaker is { } n ? $"Speaker {n + 1}" : themLabel;
 }

@@ -321,7 +321,7 @@ public sealed class MeetingRecorder : IAsyncDisposable
         {
             _transcriptStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read);
             _transcriptWriter = new StreamWriter(_transcriptStream) { AutoFlush = false };
-            _transcriptWriter.Write(TranscriptFormatter.Header(session, partial: false));
+            _transcriptWriter.Write(TranscriptFormatter.Header(session, includeEnd: false));
             _transcriptWriter.Flush();
             _transcriptStream.Flush(flushToDisk: true);
         }

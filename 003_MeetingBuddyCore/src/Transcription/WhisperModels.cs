@@ -41,7 +41,7 @@ public static class WhisperModels
         // Dir is the parent of SileroVadPath, so creating it is enough before the download.
         Directory.CreateDirectory(Dir);
         var tmp = path + ".part";
-        await using (var src = await WhisperGgmlDownloader.Default.GetGgmlSileroVadModelAsync(SileroVadType.VadV6NoQuantization, ct).ConfigureAwait(false))
+        await using (var src = await WhisperGgmlDownloader.Default.GetGgmlSileroVadModelAsync(SileroVadType.V6_2_0, ct).ConfigureAwait(false))
         await using (var dst = File.Create(tmp))
             await src.CopyToAsync(dst, ct).ConfigureAwait(false);
         File.Move(tmp, path, overwrite: true);
