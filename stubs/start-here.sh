@@ -1,0 +1,58 @@
+#!/usr/bin/env bash
+# Starts MeetingBuddy on a machine without Windows audio, with its stand-ins from stubs/: it
+# installs what is missing, builds, makes the stand-in audio devices (WAV files spoken by
+# espeak-ng) when there are none, starts Xvfb when no display is set, and runs the app.
+set -euo pipefail
+root="$(cd "$(dirname "$0")/.." && pwd)"
+cd "$root"
+
+need=()
+for pkg in xvfb libmp3lame0 espeak-ng sox; do
+  dpkg -s "$pkg" > /dev/null 2>&1 || need+=("$pkg")
+done
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" > /dev/null
+fi
+
+dotnet build 002_MeetingBuddyApp/MeetingBuddy.App.csproj -v q -nologo -clp:ErrorsOnly
+
+# The default output folder is Documents/MeetingBuddy, and the system names no Documents folder
+# that does not exist.
+mkdir -p "$HOME/Documents"
+
+data="${XDG_DATA_HOME:-$HOME/.local/share}/MeetingBuddy"
+export MEETINGBUDDY_AUDIO_DEVICES="${MEETINGBUDDY_AUDIO_DEVICES:-$data/audio-devices}"
+
+# Stand-in devices: one microphone (one voice) and one speaker (two other voices taking turns),
+# their sentences interleaved like a conversation.
+if [ ! -d "$MEETINGBUDDY_AUDIO_DEVICES" ]; then
+  tmp="$(mktemp -d)"
+  say() { espeak-ng -v "$1" -p "$2" -s 150 -w "$tmp/s.wav" "$3"; sox "$tmp/s.wav" -r 48000 "$tmp/$4.wav" pad 0 "$5"; }
+  say en-us+m3 35 "Good morning everyone, thanks for joining the planning call." t1 1.5
+  say en-us+m1 45 "Morning. I have the numbers from last week ready to share." m1 1.5
+  say en-gb+f4 80 "Great. Can we start with the release date for the new version?" t2 1.5
+  say en-us+m1 45 "We are on track for Friday, but the installer still needs testing." m2 1.5
+  say en-us+m3 35 "Okay. Sarah, will you send the test plan by Wednesday?" t3 1.5
+  say en-gb+f4 80 "Yes, I will send it tomorrow and book a review on Thursday." t4 1.5
+  len() { soxi -D "$tmp/$1.wav"; }
+  mkdir -p "$MEETINGBUDDY_AUDIO_DEVICES/microphones" "$MEETINGBUDDY_AUDIO_DEVICES/speakers"
+  # The microphone stays silent while the speakers talk, and the other way round.
+  sox "$tmp/m1.wav" "$tmp/m1p.wav" pad "$(len t1)" "$(len t2)"
+  sox "$tmp/m1p.wav" "$tmp/m2.wav" "$MEETINGBUDDY_AUDIO_DEVICES/microphones/Desk Microphone.wav"
+  sox "$tmp/t1.wav" "$tmp/t1p.wav" pad 0 "$(len m1)"
+  sox "$tmp/t2.wav" "$tmp/t2p.wav" pad 0 "$(len m2)"
+  sox "$tmp/t1p.wav" "$tmp/t2p.wav" "$tmp/t3.wav" "$tmp/t4.wav" -c 2 -e floating-point -b 32 \
+    "$MEETINGBUDDY_AUDIO_DEVICES/speakers/Desk Speakers.wav"
+  # The speaker's active audio sessions: a line naming zoom.exe here means a Zoom call plays.
+  : > "$MEETINGBUDDY_AUDIO_DEVICES/speakers/Desk Speakers.sessions"
+  rm -rf "$tmp"
+fi
+
+if [ -z "${DISPLAY:-}" ]; then
+  export DISPLAY=:77
+  Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp > /dev/null 2>&1 &
+  sleep 1
+fi
+
+exec dotnet run --project 002_MeetingBuddyApp/MeetingBuddy.App.csproj --no-build
