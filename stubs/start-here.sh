@@ -49,6 +49,13 @@ if [ ! -d "$MEETINGBUDDY_AUDIO_DEVICES" ]; then
   rm -rf "$tmp"
 fi
 
+# Whisper models cannot be downloaded here: the generated stand-in goes where WhisperModels looks
+# for the live model (small.en) and the cleanup's models (small.en for Good, medium.en for Best).
+mkdir -p "$data/models"
+for model in smallen mediumen; do
+  [ -f "$data/models/ggml-$model.bin" ] || python3 stubs/whisper/make_model.py "$data/models/ggml-$model.bin"
+done
+
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77
   Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp > /dev/null 2>&1 &

@@ -376,8 +376,13 @@ public partial class RecordViewModel : ViewModelBase
 
     private static string FormatTime(TimeSpan t) => t.TotalHours >= 1 ? t.ToString(@"h\:mm\:ss") : t.ToString(@"mm\:ss");
 
-    private void OnStateChanged(object? sender, RecorderState state) =>
-        Dispatcher.UIThread.Post(() => ApplyState(state));
+    // A change raised on the UI thread applies at once: posted, it would land after what the
+    // caller sets next, e.g. after a failed start's "Couldn't start" status.
+    private void OnStateChanged(object? sender, RecorderState state)
+    {
+        if (Dispatcher.UIThread.CheckAccess()) ApplyState(state);
+        else Dispatcher.UIThread.Post(() => ApplyState(state));
+    }
 
     private void ApplyState(RecorderState state)
     {
