@@ -56,6 +56,12 @@ for model in smallen mediumen; do
   [ -f "$data/models/ggml-$model.bin" ] || python3 stubs/whisper/make_model.py "$data/models/ggml-$model.bin"
 done
 
+# The diarization stand-in loads no model but, like the engine, needs its two model files to be
+# there; with them in place DiarizationModels downloads nothing.
+for model in pyannote-segmentation-3-0 3dspeaker-eres2net-base-16k; do
+  [ -f "$data/models/$model.onnx" ] || echo "stand-in for a diarization model" > "$data/models/$model.onnx"
+done
+
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77
   Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp > /dev/null 2>&1 &
