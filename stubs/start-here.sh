@@ -62,10 +62,27 @@ for model in pyannote-segmentation-3-0 3dspeaker-eres2net-base-16k; do
   [ -f "$data/models/$model.onnx" ] || echo "stand-in for a diarization model" > "$data/models/$model.onnx"
 done
 
+# Sets one key of the app's settings.json, keeping the others.
+setting() {
+  python3 - "$data/settings.json" "$1" "$2" <<'PY'
+import json, os, sys
+path, key, value = sys.argv[1:]
+settings = json.load(open(path)) if os.path.exists(path) else {}
+settings[key] = value
+os.makedirs(os.path.dirname(path), exist_ok=True)
+json.dump(settings, open(path, "w"), indent=2)
+PY
+}
+
+# The Claude Messages API cannot be reached here: its stand-in answers on this machine.
+python3 stubs/claude/messages_api.py 8765 > /dev/null 2>&1 &
+setting ClaudeApiUrl http://127.0.0.1:8765/v1/messages
+
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77
   Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp > /dev/null 2>&1 &
   sleep 1
 fi
 
-exec dotnet run --project 002_MeetingBuddyApp/MeetingBuddy.App.csproj --no-build
+trap 'kill $(jobs -p) 2> /dev/null' EXIT
+dotnet run --project 002_MeetingBuddyApp/MeetingBuddy.App.csproj --no-build

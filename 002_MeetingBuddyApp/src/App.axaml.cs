@@ -37,7 +37,8 @@ public partial class App : Application
                     threads: ResourceLimits.Threads()),
                 maxAccuracy: new MaxAccuracyService());
             var state = new RecordingSessionState(recorder);
-            var summary = new ClaudeSummaryService(AppConfig.ResolveApiKey, AppConfig.SummaryModel);
+            var summary = new ClaudeSummaryService(AppConfig.ResolveApiKey, AppConfig.SummaryModel,
+                endpoint: AppConfig.ClaudeApiUrl);
             var update = new UpdateViewModel(new UpdateService()) { RequestShutdown = () => desktop.Shutdown() };
             var settings = new SettingsViewModel(state, update);
             var shell = new MainShellViewModel(state,

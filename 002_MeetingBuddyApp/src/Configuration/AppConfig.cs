@@ -30,6 +30,10 @@ public static class AppConfig
 
     public static string SummaryModel => ReadSetting("SummaryModel") is { Length: > 0 } m ? m : "claude-opus-4-8";
 
+    // Claude Messages API endpoint, overridable in settings.
+    public static string ClaudeApiUrl => ReadSetting("ClaudeApiUrl") is { Length: > 0 } u
+        ? u : "https://api.anthropic.com/v1/messages";
+
     public static TranscriptionQuality TranscriptionQuality =>
         Enum.TryParse<TranscriptionQuality>(ReadSetting("TranscriptionQuality"), out var q)
             ? q : TranscriptionQuality.Best;

@@ -34,14 +34,18 @@ public sealed class ClaudeSummaryService : ISummaryService
     private readonly string _model;
     private readonly int _maxTokens;
     private readonly HttpClient _http;
+    private readonly string _endpoint;
 
     /// <param name="apiKeyProvider">Resolves the key per request, so a key saved in Settings takes effect without an restart.</param>
+    /// <param name="endpoint">The Messages API address; null keeps the public endpoint.</param>
     public ClaudeSummaryService(
         Func<string?> apiKeyProvider,
         string model = "claude-opus-4-8",
         int maxTokens = 4096,
-        HttpClient? httpClient = null)
+        HttpClient? httpClient = null,
+        string? endpoint = null)
     {
+        _endpoint = endpoint ?? Endpoint;
         // A null provider is replaced by one returning null, so HasApiKey reports false instead of
         // throwing.
         _apiKeyProvider = apiKeyProvider ?? (() => null);
@@ -94,7 +98,7 @@ public sealed class ClaudeSummaryService : ISummaryService
             },
         };
 
-        using var message = new HttpRequestMessage(HttpMethod.Post, Endpoint)
+        using var message = new HttpRequestMessage(HttpMethod.Post, _endpoint)
         {
             Content = new StringContent(
                 JsonSerializer.Serialize(request),
