@@ -78,6 +78,11 @@ PY
 python3 stubs/claude/messages_api.py 8765 > /dev/null 2>&1 &
 setting ClaudeApiUrl http://127.0.0.1:8765/v1/messages
 
+# The update server cannot be had either: stubs/update (a manifest naming version 1.1.0 and its
+# installer with the installer's SHA-256) is served here instead.
+python3 -m http.server 8766 --bind 127.0.0.1 --directory stubs/update > /dev/null 2>&1 &
+setting UpdateManifestUrl http://127.0.0.1:8766/latest.json
+
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77
   Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp > /dev/null 2>&1 &
