@@ -7,7 +7,7 @@ root="$(cd "$(dirname "$0")/.." && pwd)"
 cd "$root"
 
 need=()
-for pkg in xvfb libmp3lame0 espeak-ng sox; do
+for pkg in xvfb libmp3lame0 libgomp1 espeak-ng sox; do
   dpkg -s "$pkg" > /dev/null 2>&1 || need+=("$pkg")
 done
 if [ ${#need[@]} -gt 0 ]; then
