@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using MeetingBuddy.Core.Summarization;
 using MeetingBuddy.Core.Transcription;
 
 namespace MeetingBuddy.App.Configuration;
@@ -32,7 +33,7 @@ public static class AppConfig
 
     // Claude Messages API endpoint, overridable in settings.
     public static string ClaudeApiUrl => ReadSetting("ClaudeApiUrl") is { Length: > 0 } u
-        ? u : "https://api.anthropic.com/v1/messages";
+        ? u : ClaudeSummaryService.Endpoint;
 
     public static TranscriptionQuality TranscriptionQuality =>
         Enum.TryParse<TranscriptionQuality>(ReadSetting("TranscriptionQuality"), out var q)

@@ -12,7 +12,7 @@ namespace MeetingBuddy.Core.Summarization;
 /// </summary>
 public sealed class ClaudeSummaryService : ISummaryService
 {
-    private const string Endpoint = "https://api.anthropic.com/v1/messages";
+    public const string Endpoint = "https://api.anthropic.com/v1/messages";
     private const string AnthropicVersion = "2023-06-01";
 
     private const string SystemPrompt =
