@@ -6,8 +6,14 @@ set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 cd "$root"
 
+# --max-accuracy also lays down the stand-in of a finished maximum-accuracy setup (see below).
+sidecar=false
+[ "${1:-}" = "--max-accuracy" ] && sidecar=true
+
 need=()
-for pkg in xvfb libmp3lame0 libgomp1 espeak-ng sox; do
+packages=(xvfb libmp3lame0 libgomp1 espeak-ng sox)
+$sidecar && packages+=(python3-pocketsphinx pocketsphinx-en-us python3-numpy)
+for pkg in "${packages[@]}"; do
   dpkg -s "$pkg" > /dev/null 2>&1 || need+=("$pkg")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -83,11 +89,27 @@ setting ClaudeApiUrl http://127.0.0.1:8765/v1/messages
 python3 -m http.server 8766 --bind 127.0.0.1 --directory stubs/update > /dev/null 2>&1 &
 setting UpdateManifestUrl http://127.0.0.1:8766/latest.json
 
+# The diarization mirror cannot be reached: its stand-in bundle (the pipeline's config.yaml) is
+# zipped and served here.
+mirror="$(mktemp -d)"
+python3 -c 'import sys, zipfile; zipfile.ZipFile(sys.argv[1], "w").write(sys.argv[2], "config.yaml")' \
+  "$mirror/pyannote-3.1.zip" stubs/pyannote-mirror/config.yaml
+python3 -m http.server 8767 --bind 127.0.0.1 --directory "$mirror" > /dev/null 2>&1 &
+setting PyannoteMirrorUrl http://127.0.0.1:8767/pyannote-3.1.zip
+
+# What a finished maximum-accuracy setup leaves behind, when asked: the venv's python (the
+# stand-in that runs Debian's python3 with the stand-in engines of stubs/ml) and the speech
+# model's folder in the Hugging Face cache. Without it, choosing Best runs the real setup.
+if $sidecar; then
+  mkdir -p "$data/ml/venv/Scripts" "$data/ml/hf/hub/models--istupakov--parakeet-tdt-0.6b-v2-onnx"
+  ln -sf "$root/stubs/ml/venv-python" "$data/ml/venv/Scripts/python.exe"
+fi
+
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77
   Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp > /dev/null 2>&1 &
   sleep 1
 fi
 
-trap 'kill $(jobs -p) 2> /dev/null' EXIT
+trap 'kill $(jobs -p) 2> /dev/null; rm -rf "$mirror"' EXIT
 dotnet run --project 002_MeetingBuddyApp/MeetingBuddy.App.csproj --no-build
