@@ -20,6 +20,8 @@ public class AutoRecordTests
         StandInDevices.WriteTone(devices.Speaker("Laptop"), new WaveFormat(16000, 16, 1), 330, 1);
         var sessions = Path.ChangeExtension(devices.Speaker("Laptop"), ".sessions");
         TestEnvironment.EnsureWhisperModel(TranscriptionQualityExtensions.LiveModel);
+        // The page's awaits come back through the dispatcher this test pumps.
+        var previous = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
 
         var recorder = new MeetingRecorder(new WasapiAudioCaptureService(),
@@ -57,6 +59,7 @@ public class AutoRecordTests
         {
             vm.AutoRecord = false;
             recorder.DisposeAsync().AsTask().Wait();
+            SynchronizationContext.SetSynchronizationContext(previous);
         }
     }
 
