@@ -25,6 +25,7 @@ public class AppConfigTests
         Assert.Equal(DateTimeOffset.MinValue, AppConfig.LastUpdateCheck);
         Assert.Equal("https://api.anthropic.com/v1/messages", AppConfig.ClaudeApiUrl);
 
+        Directory.CreateDirectory(Path.GetDirectoryName(AppConfig.SettingsPath)!);
         File.WriteAllText(AppConfig.SettingsPath, """{"Theme":"dark","CpuPercent":"lots"}""");
         AppConfig.SaveTranscriptionPreferences(TranscriptionQuality.Good, useGpu: false, cpuPercent: 5, gpuPercent: 120);
         AppConfig.SaveOutputFolder("/meetings");
@@ -44,6 +45,8 @@ public class AppConfigTests
 
         AppConfig.SaveApiKey(" ");
         Assert.Null(AppConfig.ApiKey);
+        AppConfig.SaveOutputFolder(null);
+        Assert.Null(AppConfig.OutputFolder);
     }
 }
 

@@ -148,9 +148,10 @@ public static class AppConfig
             JsonObject root;
             if (File.Exists(SettingsPath))
             {
-                // A file whose root is not an object is replaced by an empty one, dropping its
-                // contents on the next write.
-                root = JsonNode.Parse(File.ReadAllText(SettingsPath)) as JsonObject ?? new JsonObject();
+                // A file whose root is not an object, or that is not JSON at all, is replaced by an
+                // empty one, dropping its contents on the next write.
+                try { root = JsonNode.Parse(File.ReadAllText(SettingsPath)) as JsonObject ?? new JsonObject(); }
+                catch (JsonException) { root = new JsonObject(); }
             }
             else
             {
@@ -181,13 +182,14 @@ public static class AppConfig
                 using var doc = JsonDocument.Parse(File.ReadAllText(SettingsPath));
                 if (doc.RootElement.TryGetProperty(key, out var element))
                 {
-                    // Booleans come back as "true"/"false" and numbers as their raw JSON text, so
-                    // callers can parse every kind of value as a string.
+                    // Booleans come back as "true"/"false", a JSON null as unset and numbers as
+                    // their raw JSON text, so callers can parse every kind of value as a string.
                     return element.ValueKind switch
                     {
                         JsonValueKind.String => element.GetString(),
                         JsonValueKind.True => "true",
                         JsonValueKind.False => "false",
+                        JsonValueKind.Null => null,
                         _ => element.GetRawText()
                     };
                 }
