@@ -77,8 +77,10 @@ public sealed class UpdateService
 
         if (!string.IsNullOrWhiteSpace(info.Sha256))
         {
-            await using var fs = File.OpenRead(tmp);
-            var hash = Convert.ToHexString(await SHA256.HashDataAsync(fs, ct).ConfigureAwait(false));
+            string hash;
+            // Closed before a mismatch deletes the file, since an open file can't be deleted on Windows.
+            await using (var fs = File.OpenRead(tmp))
+                hash = Convert.ToHexString(await SHA256.HashDataAsync(fs, ct).ConfigureAwait(false));
             if (!hash.Equals(info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 try { File.Delete(tmp); } catch { /* best effort */ }

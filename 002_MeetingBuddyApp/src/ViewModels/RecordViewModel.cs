@@ -252,8 +252,8 @@ public partial class RecordViewModel : ViewModelBase
         Dispatcher.UIThread.Post(() =>
         {
             IsCleaningUp = false;
-            // Restore the idle status now cleanup is finished.
-            if (AutoRecord && _detector is not null)
+            // Restore the idle status now cleanup is finished, unless a new recording has begun.
+            if (AutoRecord && _detector is not null && State.CanStart)
                 StatusText = WatchingStatus;
             else if (StatusText == "Cleaning up conversation. Please wait…")
                 StatusText = "Ready";

@@ -104,7 +104,9 @@ public sealed partial class UpdateViewModel : ObservableObject
             // Set after IsUpdateAvailable is true, otherwise AvailableText would still be empty.
             StatusText = AvailableText;
 
-            // _setupPath may still be null when Install runs; InstallNow then downloads itself.
+            // An earlier version's installer is dropped, so _setupPath may be null when Install
+            // runs; InstallNow then downloads itself.
+            _setupPath = null;
             _ = DownloadInBackgroundAsync(info); // fire-and-forget; Install uses it when ready
         }
         catch (Exception ex)
@@ -123,9 +125,10 @@ public sealed partial class UpdateViewModel : ObservableObject
     {
         try
         {
-            // A check that finds an update again restarts this download and overwrites _setupPath
-            // when done.
-            _setupPath = await _service.DownloadAsync(info);
+            // A check that finds an update again restarts this download; only the download of the
+            // release still pending sets _setupPath.
+            var path = await _service.DownloadAsync(info);
+            if (info == _pending) _setupPath = path;
         }
         catch
         {
