@@ -113,6 +113,30 @@ public class CleanupRulesTests : IDisposable
         Assert.Empty(await diarizer.DiarizeAsync(speech));
     }
 
+    [Fact]
+    public async Task A_recorder_with_only_the_maximum_accuracy_cleanup_runs_it_at_best_quality()
+    {
+        var recorder = new MeetingRecorder(_capture, _transcription,
+            maxAccuracy: new FixedMaxAccuracy([Them(0, 2) with { Speaker = 1 }]));
+        IReadOnlyList<TranscriptSegment>? finalized = null;
+        var done = new TaskCompletionSource();
+        recorder.TranscriptFinalized += (_, segs) => finalized = segs;
+        recorder.CleanupCompleted += (_, _) => done.TrySetResult();
+        await recorder.StartAsync(new CaptureOptions { OutputFolder = _root, Quality = TranscriptionQuality.Best });
+        _capture.Send(SpeakerSource.Them, 32000, 2);
+        await recorder.StopAsync();
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal([1], finalized!.Select(s => s.Speaker));
+    }
+
+    private sealed class FixedMaxAccuracy(IReadOnlyList<TranscriptSegment> segments) : IMaxAccuracyCleanup
+    {
+        public bool IsAvailable => true;
+        public Task<IReadOnlyList<TranscriptSegment>> CleanupThemAsync(string themWavPath, bool diarize,
+            IProgress<double>? progress = null, CancellationToken ct = default) => Task.FromResult(segments);
+    }
+
     private sealed class FixedDiarizer(IReadOnlyList<SpeakerTurn> turns) : ISpeakerDiarizer
     {
         public Task<IReadOnlyList<SpeakerTurn>> DiarizeAsync(float[] samples16kMono, CancellationToken ct = default) => Task.FromResult(turns);

@@ -18,9 +18,13 @@ internal sealed class FakeCapture : IAudioCaptureService
         return Task.CompletedTask;
     }
 
+    /// <summary>When set, StopAsync fails with it.</summary>
+    public Exception? StopError { get; set; }
+
     public Task<CaptureResult> StopAsync(CancellationToken ct = default)
     {
         IsCapturing = false;
+        if (StopError is not null) return Task.FromException<CaptureResult>(StopError);
         return Task.FromResult(new CaptureResult(null, TimeSpan.FromSeconds(3), DateTimeOffset.Now, DateTimeOffset.Now));
     }
 

@@ -45,6 +45,24 @@ public class RecorderRulesTests : IDisposable
     }
 
     [Fact]
+    public async Task A_failed_stop_ends_the_session_and_the_recorder_can_start_again()
+    {
+        var recorder = new MeetingRecorder(_capture, _transcription);
+        await recorder.StartAsync(Options);
+        var session = recorder.CurrentSession!;
+        _capture.StopError = new IOException("The device was unplugged.");
+
+        await Assert.ThrowsAsync<IOException>(() => recorder.StopAsync());
+        Assert.Equal(RecorderState.Idle, recorder.State);
+        _transcription.Say(SpeakerSource.Me, "after the stop", 1, 2);
+        Assert.Empty(session.Segments);
+
+        _capture.StopError = null;
+        await recorder.StartAsync(Options);
+        Assert.Equal(RecorderState.Recording, recorder.State);
+    }
+
+    [Fact]
     public async Task Segments_arriving_out_of_order_are_stored_by_start_and_ties_keep_arrival_order()
     {
         var recorder = new MeetingRecorder(_capture, _transcription);

@@ -28,6 +28,8 @@ public sealed class MeetingRecorder : IAsyncDisposable
     private TranscriptionQuality _quality = TranscriptionQuality.Best;
     /// <summary>16 kHz mono of what "them" said — kept so the cleanup can re-transcribe it.</summary>
     private readonly List<float> _themAudio = new();
+    /// <summary>The running whole-meeting cleanup, awaited before the engines are disposed.</summary>
+    private Task _cleanup = Task.CompletedTask;
 
     /// <summary>Raised for each new transcript segment (live preview).</summary>
     public event EventHandler<TranscriptSegment>? SegmentAdded;
@@ -55,9 +57,9 @@ public sealed class MeetingRecorder : IAsyncDisposable
     /// <summary>True when speaker identification is wired — the UI hides the toggle otherwise.</summary>
     public bool DiarizationEnabled => _diarizer != null;
 
-    /// <summary>True when whole-meeting cleanup is wired (re-transcription or speaker identification).
-    /// The UI uses this to show the post-meeting indicator.</summary>
-    public bool CleanupEnabled => _diarizer != null || _batchFactory != null;
+    /// <summary>True when whole-meeting cleanup is wired (re-transcription, maximum accuracy or speaker
+    /// identification). The UI uses this to show the post-meeting indicator.</summary>
+    public bool CleanupEnabled => _diarizer != null || _batchFactory != null || _maxAccuracy != null;
 
     /// <summary>True while the session is paused. Pausing is instantaneous in both directions —
     /// no recognizer reload, no model load, no latency spike on resume.</summary>
@@ -158,18 +160,30 @@ public sealed class MeetingRecorder : IAsyncDisposable
         CaptureResult result;
         try
         {
-            result = await _capture.StopAsync(ct).ConfigureAwait(false);
-        }
-        finally
-        {
-            // Unsubscribing in finally means a failed capture stop still stops further frames
-            // reaching the transcriber and buffer.
-            _capture.FrameAvailable -= OnFrame;
-        }
+            try
+            {
+                result = await _capture.StopAsync(ct).ConfigureAwait(false);
+            }
+            finally
+            {
+                // Unsubscribing in finally means a failed capture stop still stops further frames
+                // reaching the transcriber and buffer.
+                _capture.FrameAvailable -= OnFrame;
+            }
 
-        // Flushing before unsubscribing lets the last buffered speech arrive through OnSegment and
-        // reach the session and live file.
-        await _transcription.FlushAsync(ct).ConfigureAwait(false);
+            // Flushing before unsubscribing lets the last buffered speech arrive through OnSegment and
+            // reach the session and live file.
+            await _transcription.FlushAsync(ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // A failed or cancelled stop still ends the session: the segment handler comes off, the
+            // live file is sealed and the recorder returns to Idle, so it can start again.
+            _transcription.SegmentRecognized -= OnSegment;
+            CloseLiveTranscript();
+            SetState(RecorderState.Idle);
+            throw;
+        }
         _transcription.SegmentRecognized -= OnSegment;
 
         // Seal the live file before the final transcript is written over it.
@@ -378,7 +392,7 @@ public sealed class MeetingRecorder : IAsyncDisposable
         // No meaningful remote speech heard.
         if (them.Length < 16_000) { CleanupCompleted?.Invoke(this, EventArgs.Empty); return; }
 
-        _ = Task.Run(async () =>
+        _cleanup = Task.Run(async () =>
         {
             var changed = false;
             try
@@ -529,12 +543,13 @@ public sealed class MeetingRecorder : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // Stopping first lets an active meeting save its audio and transcripts before the engines
-        // are disposed.
+        // Stopping first lets an active meeting save its audio and transcripts, and its cleanup
+        // finish, before the engines are disposed.
         if (_state == RecorderState.Recording)
         {
             try { await StopAsync().ConfigureAwait(false); } catch { /* best effort */ }
         }
+        await _cleanup.ConfigureAwait(false);
         CloseLiveTranscript();
         await _capture.DisposeAsync().ConfigureAwait(false);
         await _transcription.DisposeAsync().ConfigureAwait(false);
