@@ -76,18 +76,23 @@ internal sealed class StreamPipeline
     /// <summary>Drains the transcription path and returns the available mono samples.</summary>
     public float[] ReadTranscription()
     {
-        _accum.Clear();
-        int n;
-        // Reads in chunks of up to 16000 samples until a short read shows the buffer is empty.
-        while ((n = _transChain.Read(_readBuf, 0, _readBuf.Length)) > 0)
+        // One reader at a time: the final flush on stop may run while a capture callback still
+        // reads, and both share the resampler, the scratch buffer and the list.
+        lock (_accum)
         {
-            for (int i = 0; i < n; i++)
-                _accum.Add(_readBuf[i]);
-            if (n < _readBuf.Length) break; // buffer drained
+            _accum.Clear();
+            int n;
+            // Reads in chunks of up to 16000 samples until a short read shows the buffer is empty.
+            while ((n = _transChain.Read(_readBuf, 0, _readBuf.Length)) > 0)
+            {
+                for (int i = 0; i < n; i++)
+                    _accum.Add(_readBuf[i]);
+                if (n < _readBuf.Length) break; // buffer drained
+            }
+            // Returns Array.Empty when nothing is buffered, so callers can test Length without a null
+            // check.
+            return _accum.Count == 0 ? Array.Empty<float>() : _accum.ToArray();
         }
-        // Returns Array.Empty when nothing is buffered, so callers can test Length without a null
-        // check.
-        return _accum.Count == 0 ? Array.Empty<float>() : _accum.ToArray();
     }
 
     private static ISampleProvider ToStereo(ISampleProvider sp) => sp.WaveFormat.Channels switch

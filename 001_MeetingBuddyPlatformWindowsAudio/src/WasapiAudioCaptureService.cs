@@ -84,14 +84,27 @@ public sealed class WasapiAudioCaptureService : IAudioCaptureService
                 // timestamp.
                 var fileName = options.Mp3FileName ?? BuildFileName(options.Title, "mp3");
                 _mp3Path = Path.Combine(options.OutputFolder, fileName);
-                // FileShare.Read lets another program open the MP3 while it is still being
-                // written.
-                _mp3Stream = new FileStream(_mp3Path, FileMode.Create, FileAccess.Write, FileShare.Read);
-                _mp3Writer = new LameMP3FileWriter(
-                    _mp3Stream,
-                    new WaveFormat(MixSampleRate, 16, MixChannels),
-                    LAMEPreset.STANDARD,
-                    id3TagData: null);
+                try
+                {
+                    // FileShare.Read lets another program open the MP3 while it is still being
+                    // written.
+                    _mp3Stream = new FileStream(_mp3Path, FileMode.Create, FileAccess.Write, FileShare.Read);
+                    _mp3Writer = new LameMP3FileWriter(
+                        _mp3Stream,
+                        new WaveFormat(MixSampleRate, 16, MixChannels),
+                        LAMEPreset.STANDARD,
+                        id3TagData: null);
+                }
+                catch
+                {
+                    // A file or encoder that can't be opened releases the devices and the file again.
+                    _mp3Stream?.Dispose(); _mp3Stream = null;
+                    _micCapture.Dispose(); _micCapture = null;
+                    _loopbackCapture.Dispose(); _loopbackCapture = null;
+                    _mic = _loop = null;
+                    _mixer = null;
+                    throw;
+                }
             }
 
             _micCapture.DataAvailable += OnMicData;

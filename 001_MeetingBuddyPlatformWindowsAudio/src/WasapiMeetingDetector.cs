@@ -104,9 +104,11 @@ public sealed class WasapiMeetingDetector : IMeetingDetector
         if (Interlocked.Exchange(ref _polling, 1) == 1) return;
         try
         {
-            // Stop may have run after this tick was queued; once it has, the poll is skipped.
+            // Stop may have run after this tick was queued, or during the slow probe; once it has,
+            // the poll is skipped.
             if (!IsMonitoring) return;
-            UpdateState(_probe());
+            var app = _probe();
+            lock (_sync) { if (IsMonitoring) UpdateState(app); }
         }
         catch { /* detection failure must not crash the app */ }
         finally { Interlocked.Exchange(ref _polling, 0); }
