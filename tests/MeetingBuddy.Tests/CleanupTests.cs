@@ -72,9 +72,16 @@ public class CleanupRulesTests : IDisposable
         int themSamples, IReadOnlyList<TranscriptSegment> batch, IReadOnlyList<SpeakerTurn> turns)
     {
         var batchRan = false;
+        var finalized = await CleanupAfter(new MeetingRecorder(_capture, _transcription, new FixedDiarizer(turns),
+            _ => { batchRan = true; return new FixedBatch(batch); }), themSamples);
+        return (finalized, batchRan);
+    }
+
+    /// <summary>Records that much of their audio at the default quality (Best), stops, and waits for
+    /// the cleanup; returns what it finalized, if anything.</summary>
+    private async Task<IReadOnlyList<TranscriptSegment>?> CleanupAfter(MeetingRecorder recorder, int themSamples)
+    {
         IReadOnlyList<TranscriptSegment>? finalized = null;
-        var recorder = new MeetingRecorder(_capture, _transcription, new FixedDiarizer(turns),
-            _ => { batchRan = true; return new FixedBatch(batch); });
         var done = new TaskCompletionSource();
         recorder.TranscriptFinalized += (_, segs) => finalized = segs;
         recorder.CleanupCompleted += (_, _) => done.TrySetResult();
@@ -82,7 +89,7 @@ public class CleanupRulesTests : IDisposable
         _capture.Send(SpeakerSource.Them, themSamples, themSamples / 16000.0);
         await recorder.StopAsync();
         await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        return (finalized, batchRan);
+        return finalized;
     }
 
     [Fact]
@@ -116,16 +123,8 @@ public class CleanupRulesTests : IDisposable
     [Fact]
     public async Task A_recorder_with_only_the_maximum_accuracy_cleanup_runs_it_at_best_quality()
     {
-        var recorder = new MeetingRecorder(_capture, _transcription,
-            maxAccuracy: new FixedMaxAccuracy([Them(0, 2) with { Speaker = 1 }]));
-        IReadOnlyList<TranscriptSegment>? finalized = null;
-        var done = new TaskCompletionSource();
-        recorder.TranscriptFinalized += (_, segs) => finalized = segs;
-        recorder.CleanupCompleted += (_, _) => done.TrySetResult();
-        await recorder.StartAsync(new CaptureOptions { OutputFolder = _root, Quality = TranscriptionQuality.Best });
-        _capture.Send(SpeakerSource.Them, 32000, 2);
-        await recorder.StopAsync();
-        await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var finalized = await CleanupAfter(new MeetingRecorder(_capture, _transcription,
+            maxAccuracy: new FixedMaxAccuracy([Them(0, 2) with { Speaker = 1 }])), 32000);
 
         Assert.Equal([1], finalized!.Select(s => s.Speaker));
     }
