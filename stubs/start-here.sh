@@ -21,7 +21,7 @@ if [ ${#need[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" > /dev/null
 fi
 
-dotnet build 002_MeetingBuddyApp/MeetingBuddy.App.csproj -v q -nologo -clp:ErrorsOnly
+dotnet build MeetingBuddy.App/MeetingBuddy.App.csproj -v q -nologo -clp:ErrorsOnly
 
 # The default output folder is Documents/MeetingBuddy, and the system names no Documents folder
 # that does not exist.
@@ -112,4 +112,4 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 
 trap 'kill $(jobs -p) 2> /dev/null; rm -rf "$mirror"' EXIT
-dotnet run --project 002_MeetingBuddyApp/MeetingBuddy.App.csproj --no-build
+dotnet run --project MeetingBuddy.App/MeetingBuddy.App.csproj --no-build
