@@ -194,7 +194,7 @@ public sealed class MeetingRecorder : IAsyncDisposable
         WriteMeetingMetadata(session, result.Duration);
 
         await File.WriteAllTextAsync(session.TranscriptWorkingPath, TranscriptFormatter.Format(session), ct).ConfigureAwait(false);
-        MeetingBuddy.Core.Output.DocxTranscriptWriter.Write(session.TranscriptPath, session);
+        DocxTranscriptWriter.Write(session.TranscriptPath, session);
 
         // The state returns to Idle before the cleanup starts, so a new meeting may begin while
         // the cleanup still runs on this session.
@@ -397,15 +397,15 @@ public sealed class MeetingRecorder : IAsyncDisposable
             var changed = false;
             try
             {
-                var sidecarImproved = false;
-                // --- Pass 1: maximum-accuracy re-transcription ---
+                var sidecarIdentifiedSpeakers = false;
+                // --- Maximum-accuracy re-transcription ---
                 if (_quality.UsesSidecar() && _maxAccuracy is { IsAvailable: true })
                 {
                     // Best quality asks the sidecar to identify speakers as well, which later
                     // suppresses the diarization pass.
-                    var improved = _quality == TranscriptionQuality.Best;
+                    var identifySpeakers = _quality == TranscriptionQuality.Best;
                     CleanupProgressChanged?.Invoke(this, new CleanupProgress(0.03,
-                        improved ? "Re-transcribing with large-v3 + speaker ID…" : "Re-transcribing with large-v3…"));
+                        identifySpeakers ? "Re-transcribing with large-v3 + speaker ID…" : "Re-transcribing with large-v3…"));
                     var wav = Path.Combine(Path.GetTempPath(), $"mb_them_{Guid.NewGuid():N}.wav");
                     WavFile.Write16kMono(wav, them);
                     try
@@ -413,8 +413,8 @@ public sealed class MeetingRecorder : IAsyncDisposable
                         // Progress runs from 0.03 to 0.95 when speaker ID is included and to 0.85
                         // otherwise, leaving room for the diarization step that then follows at
                         // 0.85.
-                        var span = improved ? 0.92 : 0.82;
-                        var cleaned = await _maxAccuracy.CleanupThemAsync(wav, improved, new Progress<double>(p =>
+                        var span = identifySpeakers ? 0.92 : 0.82;
+                        var cleaned = await _maxAccuracy.CleanupThemAsync(wav, identifySpeakers, new Progress<double>(p =>
                             CleanupProgressChanged?.Invoke(this, new CleanupProgress(0.03 + p * span,
                                 $"Maximum accuracy in progress… {Math.Round(p * 100)}%"))), default).ConfigureAwait(false);
                         // An empty result keeps the live "them" lines instead of erasing them.
@@ -428,12 +428,12 @@ public sealed class MeetingRecorder : IAsyncDisposable
                                 foreach (var seg in cleaned) InsertByStart(session.Segments, seg);
                             }
                             changed = true;
-                            sidecarImproved = improved;
+                            sidecarIdentifiedSpeakers = identifySpeakers;
                         }
                     }
                     finally { try { File.Delete(wav); } catch { /* best effort */ } }
                 }
-                // --- Pass 2: batch transcriber fallback ---
+                // --- Otherwise: batch transcriber fallback ---
                 else if (_batchFactory != null)
                 {
                     CleanupProgressChanged?.Invoke(this, new CleanupProgress(0.05, "Re-transcribing the conversation…"));
@@ -453,7 +453,7 @@ public sealed class MeetingRecorder : IAsyncDisposable
                 }
 
                 // --- Speaker pass: diarization, unless the sidecar already identified speakers. ---
-                if (!sidecarImproved && _diarizer != null)
+                if (!sidecarIdentifiedSpeakers && _diarizer != null)
                 {
                     CleanupProgressChanged?.Invoke(this, new CleanupProgress(0.85, "Identifying speakers…"));
                     var turns = await _diarizer.DiarizeAsync(them, default).ConfigureAwait(false);
@@ -490,7 +490,7 @@ public sealed class MeetingRecorder : IAsyncDisposable
                         await File.WriteAllTextAsync(session.TranscriptWorkingPath,
                             TranscriptFormatter.Format(session), default).ConfigureAwait(false);
                     if (session.TranscriptPath != null)
-                        MeetingBuddy.Core.Output.DocxTranscriptWriter.Write(session.TranscriptPath, session);
+                        DocxTranscriptWriter.Write(session.TranscriptPath, session);
                     TranscriptFinalized?.Invoke(this, cleanOrdered);
                 }
             }
@@ -520,7 +520,7 @@ public sealed class MeetingRecorder : IAsyncDisposable
                 title = session.Title, session.StartedAt, session.EndedAt, durationSeconds = duration.TotalSeconds,
                 session.MeLabel, session.ThemLabel,
             }, new JsonSerializerOptions { WriteIndented = true });
-            File.WriteAllText(Path.Combine(session.OutputFolder, "meeting.json"), json);
+            File.WriteAllText(Path.Combine(session.OutputFolder, ArtifactNaming.MetaFile), json);
         }
         catch { /* metadata is best-effort */ }
     }
