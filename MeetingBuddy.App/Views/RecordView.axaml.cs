@@ -17,7 +17,7 @@ public partial class RecordView : UserControl
         DataContextChanged += OnDataContextChanged;
     }
 
-    private void OnDataContextChanged(object? sender, System.EventArgs e)
+    private void OnDataContextChanged(object? sender, EventArgs e)
     {
         if (_vm is not null) _vm.ScrollToEndRequested -= OnScrollToEndRequested;
         _vm = DataContext as RecordViewModel;
@@ -32,12 +32,12 @@ public partial class RecordView : UserControl
         }
     }
 
-    private void OnScrollToEndRequested(object? sender, System.EventArgs e) => Dispatcher.UIThread.Post(() =>
+    private void OnScrollToEndRequested(object? sender, EventArgs e) => Dispatcher.UIThread.Post(() =>
             TranscriptScroll.Offset = new Avalonia.Vector(
                 TranscriptScroll.Offset.X, TranscriptScroll.Extent.Height),
         DispatcherPriority.Background);
 
-    private async System.Threading.Tasks.Task<bool> EnsureProvisionedAsync()
+    private async Task<bool> EnsureProvisionedAsync()
     {
         return TopLevel.GetTopLevel(this) is Window window && await ProvisioningWindow.RunAsync(window);
     }
